@@ -13,7 +13,7 @@ namespace PathofValheimanLevelPlus.Progression
     /// </summary>
     public static class ResourceCostPolicy
     {
-        public static int Steps(int originRegion, int finalLevel, bool bow, bool crudeBow)
+        public static int Steps(int originRegion, int finalLevel, bool bow = false, bool crudeBow = false)
         {
             // Origin is clamped to 0..7 and the final region comes from ProgressionPolicy.AtLevel,
             // so origin 2 with final level 100 gives 4 - 2 = 2 steps.
