@@ -95,11 +95,11 @@ namespace PassiveTree {
     public static readonly List<KeyValuePair<Vector3, float>> Arenas = new List<KeyValuePair<Vector3, float>>();
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static int AreaLevel(Vector3 at, bool withEdge) => BiomeLevels.Now(Heightmap.FindBiome(at));
-    /// <summary>A level stored on the creature wins; otherwise the level of its area.</summary>
+    /// <summary>A level stored on the creature wins; otherwise the current level of its biome.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static int Of(Character creature) {
       int stored = creature.GetComponent<ZNetView>()?.GetZDO()?.GetInt(LevelKey, 0) ?? 0;
-      return stored > 0 ? stored : AreaLevel(creature.transform.position, false);
+      return stored > 0 ? stored : BiomeLevels.Now(Heightmap.FindBiome(creature.transform.position));
     }
     /// <summary>True inside an arena; the edge adds ten metres to each radius.</summary>
     public static bool ArenaAt(Vector3 at, out Vector3 centre, bool withEdge = false) {
