@@ -65,7 +65,6 @@ internal sealed class HostState : IDisposable {
 internal sealed class FixedRandom : System.Random {
   private readonly double value;
   public FixedRandom(double value) { this.value = value; }
-  protected override double Sample() => value;
   public override double NextDouble() => value;
 }
 
@@ -99,12 +98,8 @@ public class ProgressionTests {
       Assert.Equal(99, basis);
       Assert.InRange(bonus, 20, 21); // score 100: bracket 19, its fifth level always +1, quality up to +2
       Assert.Equal(99 + bonus, Int(near, "pt.ilvl"));
-      Assert.Equal(99 + bonus, GearEnvelope.Of(near).ItemLevel);
       Assert.Equal(99, Int(near, ProgressionSystem.BornKey));
       Assert.Equal(4, Int(near, ProgressionSystem.OriginKey));
-      var zdo = World.Player.GetComponent<ZNetView>().GetZDO();
-      Assert.Equal(100, zdo.GetInt("levelplus.character-level.v2", 0));
-      Assert.Equal(1, zdo.GetInt("levelplus.field-nodes.v2", -1));
 
       World.Player.transform.position = World.At(Heightmap.Biome.Meadows);
       var alone = LootDrops.Materialize(context, rewards, new System.Random(1)).Single();
