@@ -350,9 +350,14 @@ namespace PathofValheimanLevelPlus
             current = (int)args[1]; maximum = (int)args[2];
         }
 
+        /// <summary>
+        /// Takes values as ReadPotential returns them and stores them without the bonus, which the
+        /// Of postfix adds back.
+        /// </summary>
         internal static void WritePotential(ItemDrop.ItemData item, int current, int maximum)
         {
-            PotentialSet.Invoke(null, new object[] { item, current, maximum });
+            int bonus = maximum > 0 ? PotentialBonus(item) : 0;
+            PotentialSet.Invoke(null, new object[] { item, current - bonus, maximum - bonus });
         }
 
         /// <summary>
