@@ -2,12 +2,6 @@ using PathofValheimanLevelPlus;
 using Xunit;
 
 public class CrystalPolicyTests {
-  private sealed class FixedRandom : System.Random {
-    private readonly double value;
-    public FixedRandom(double value) { this.value = value; }
-    public override double NextDouble() => value;
-  }
-
   [Theory]
   [InlineData(1, 1, 75000)]
   [InlineData(0, 0, 75000)]
