@@ -105,6 +105,8 @@ public class ProgressionTests {
       var alone = LootDrops.Materialize(context, rewards, new System.Random(1)).Single();
       Assert.True(ProgressionSystem.TryGetDropLevels(alone, out basis, out bonus));
       Assert.Equal((99, 0, 99), (basis, bonus, Int(alone, "pt.ilvl")));
+      var mythic = new List<LootDrops.Reward> { new LootDrops.Reward { Prefab = "J7Sword", Rarity = ItemRarity.Mythic } };
+      Assert.Equal(7, Int(LootDrops.Materialize(context, mythic, new System.Random(1)).Single(), "pt.ilvl"));
 
       // The host rolls gear made at a crafting station: that keeps the host's level.
       ItemDrop.ItemData crafted = null;

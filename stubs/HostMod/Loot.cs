@@ -60,7 +60,7 @@ namespace PassiveTree.Loot {
   public static class LootDrops {
     public sealed class Context { public Vector3 Pos; public int Level = 1; public string Biome = ""; }
     public sealed class Reward { public string Prefab; public int Stack = 1; public ItemRarity Rarity; }
-    /// <summary>Makes each reward's item from the item database and rolls it at the context's level.</summary>
+    /// <summary>Makes each reward's item of its rarity from the item database and rolls it at the context's level.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static List<ItemDrop.ItemData> Materialize(Context context, List<Reward> rewards, System.Random random) {
       var made = new List<ItemDrop.ItemData>();
@@ -69,6 +69,7 @@ namespace PassiveTree.Loot {
         if (prefab == null) continue;
         var item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
         item.m_dropPrefab = prefab; item.m_stack = reward.Stack;
+        CustomData.Put(item, Rarity.Key, (int)reward.Rarity);
         LootRoller.Generate(item, context.Level, reward.Rarity, 1f, random, "drop", out _);
         made.Add(item);
       }
