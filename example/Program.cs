@@ -9,7 +9,7 @@ using PathofValheimanLevelPlus;
 using UnityEngine;
 
 internal static class Program {
-  private sealed class Console : ILogListener {
+  private sealed class LogPrinter : ILogListener {
     public void LogEvent(object sender, LogEventArgs eventArgs) => System.Console.WriteLine(eventArgs);
   }
 
@@ -22,7 +22,7 @@ internal static class Program {
   }
 
   private static void Main() {
-    BepInEx.Logging.Logger.Listeners.Add(new Console());
+    BepInEx.Logging.Logger.Listeners.Add(new LogPrinter());
     Localization.instance = new Localization();
     // The game's world: an item database, the network scene with the host mod's rune carver and a player.
     var database = new GameObject("ObjectDB"); database.SetActive(false);
