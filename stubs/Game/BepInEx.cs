@@ -10,27 +10,24 @@ using UnityEngine;
 namespace BepInEx {
   [AttributeUsage(AttributeTargets.Class)]
   public sealed class BepInPlugin : Attribute {
-    public string GUID { get; } public string Name { get; } public string Version { get; }
-    public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+    public string Name { get; }
+    public BepInPlugin(string GUID, string Name, string Version) { this.Name = Name; }
   }
 
   [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
   public sealed class BepInDependency : Attribute {
     public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-    public string DependencyGUID { get; } public DependencyFlags Flags { get; }
-    public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
+    public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
   }
 
   public class PluginInfo {
-    public BepInPlugin Metadata { get; internal set; }
     public string Location { get; internal set; }
-    public BaseUnityPlugin Instance { get; internal set; }
   }
 
   public abstract class BaseUnityPlugin : MonoBehaviour {
     protected BaseUnityPlugin() {
       var metadata = GetType().GetCustomAttribute<BepInPlugin>();
-      Info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location, Instance = this };
+      Info = new PluginInfo { Location = GetType().Assembly.Location };
       Logger = new ManualLogSource(metadata?.Name ?? GetType().Name);
       Config = new ConfigFile();
     }
@@ -60,9 +57,8 @@ namespace BepInEx.Configuration {
   }
 
   public sealed class ConfigEntry<T> {
-    internal ConfigEntry(T value) { Value = value; DefaultValue = value; }
+    internal ConfigEntry(T value) { Value = value; }
     public T Value { get; set; }
-    public T DefaultValue { get; }
   }
 }
 

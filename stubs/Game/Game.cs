@@ -135,7 +135,7 @@ public class Character : MonoBehaviour {
 
 public class Humanoid : Character {
   protected Inventory m_inventory = new Inventory();
-  public ItemDrop.ItemData m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem;
+  public ItemDrop.ItemData m_rightItem, m_leftItem;
   public Inventory GetInventory() => m_inventory;
 }
 
@@ -227,12 +227,9 @@ public class Container : MonoBehaviour {
 }
 
 public class CharacterDrop : MonoBehaviour {
-  public List<GameObject> m_drops = new List<GameObject>();
+  /// <summary>The character's death: its callback runs (where the host hands out experience).</summary>
   [MethodImpl(MethodImplOptions.NoInlining)]
-  public void OnDeath() {
-    GetComponent<Character>()?.m_onDeath?.Invoke();
-    foreach (var prefab in m_drops) Instantiate(prefab, null).transform.position = transform.position;
-  }
+  public void OnDeath() { GetComponent<Character>()?.m_onDeath?.Invoke(); }
 }
 
 public class Localization {

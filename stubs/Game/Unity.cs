@@ -41,7 +41,6 @@ namespace UnityEngine {
     private readonly List<MonoBehaviour> sleeping = new List<MonoBehaviour>();
     public GameObject(string name) { this.name = name; Attach(new Transform()); }
     public Transform transform => (Transform)components[0];
-    public bool activeSelf => active;
     public void SetActive(bool value) {
       active = value;
       if (!value) return;
@@ -82,9 +81,7 @@ namespace UnityEngine {
     public Vector2 sizeDelta { get; set; }
   }
 
-  public class Behaviour : Component { public bool enabled = true; }
-
-  public class MonoBehaviour : Behaviour {
+  public class MonoBehaviour : Component {
     internal void Send(string method) {
       GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(this, null);
     }
