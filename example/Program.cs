@@ -8,12 +8,13 @@ using BepInEx.Logging;
 using PathofValheimanLevelPlus;
 using UnityEngine;
 
-internal static class Program {
+public static class Program {
   private sealed class LogPrinter : ILogListener {
     public void LogEvent(object sender, LogEventArgs eventArgs) => System.Console.WriteLine(eventArgs);
   }
 
-  private static GameObject Item(string name) {
+  /// <summary>An item prefab as the game has it: a GameObject with an ItemDrop pointing back at it.</summary>
+  public static GameObject Item(string name) {
     var prefab = new GameObject(name);
     var drop = prefab.AddComponent<ItemDrop>();
     drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
@@ -21,10 +22,9 @@ internal static class Program {
     return prefab;
   }
 
-  private static void Main() {
-    BepInEx.Logging.Logger.Listeners.Add(new LogPrinter());
+  /// <summary>The game's world: an item database, the network scene with the host mod's rune carver and a local player.</summary>
+  public static void BuildWorld() {
     Localization.instance = new Localization();
-    // The game's world: an item database, the network scene with the host mod's rune carver and a player.
     var database = new GameObject("ObjectDB"); database.SetActive(false);
     var db = database.AddComponent<ObjectDB>();
     foreach (string name in new[] { "Amber", "Resin", "Stone", "BoneFragments", "Flint", "SurtlingCore", "PT_AzuriteDust", "Ooze", "Crystal", "FreezeGland",
@@ -38,7 +38,11 @@ internal static class Program {
     var body = new GameObject("Player");
     body.AddComponent<ZNetView>();
     Player.m_localPlayer = body.AddComponent<Player>();
+  }
 
+  private static void Main() {
+    BepInEx.Logging.Logger.Listeners.Add(new LogPrinter());
+    BuildWorld();
     // The mod loader: a new GameObject with the plugin (Awake), then Start and a frame loop.
     var loader = new GameObject("BepInEx_Manager");
     loader.AddComponent<Plugin>();

@@ -36,7 +36,6 @@ public static class World {
 
   static World() {
     BepInEx.Logging.Logger.Listeners.Add(new Listener());
-    Localization.instance = new Localization();
     // The companion plugin is loaded: the plugin must refuse to start.
     Chainloader.PluginInfos["belnevan.pov.companion"] = new BepInEx.PluginInfo();
     var refused = new GameObject("Refused").AddComponent<Plugin>();
@@ -47,17 +46,10 @@ public static class World {
     Chainloader.PluginInfos.Remove("belnevan.pov.companion");
     UnityEngine.Object.Destroy(refused.gameObject);
 
-    // The world: item database, scene with the rune carver, terrain, world keys, crafting window, a player.
-    var database = new GameObject("ObjectDB"); database.SetActive(false);
-    Db = database.AddComponent<ObjectDB>();
-    foreach (string name in new[] { "Amber", "Resin", "Stone", "BoneFragments", "Flint", "SurtlingCore", "PT_AzuriteDust", "Ooze", "Crystal", "FreezeGland",
-      "PT_DivineAzuriteDust", "Silver", "BlackMetal", "PT_CorruptedAzuriteDust", "Grausten", "GiantBloodSack" }) Db.m_items.Add(NewPrefab(name, ItemDrop.ItemData.ItemType.Material));
-    database.SetActive(true);
-    var network = new GameObject("ZNetScene"); network.SetActive(false);
-    var carver = new GameObject(PassiveTree.RuneCarverTable.PrefabName);
-    carver.AddComponent<CraftingStation>().m_name = "$piece_runecarver";
-    network.AddComponent<ZNetScene>().m_prefabs.Add(carver);
-    network.SetActive(true);
+    // The example's world (item database, scene with the rune carver, a local player), then terrain,
+    // world keys and the crafting window.
+    Program.BuildWorld();
+    Db = ObjectDB.instance;
     new GameObject("ZoneSystem").AddComponent<ZoneSystem>();
     for (int i = 0; i < Regions.Length; i++) {
       var map = new GameObject("Heightmap " + Regions[i]); map.SetActive(false);
@@ -66,9 +58,7 @@ public static class World {
       map.SetActive(true);
     }
     Gui = new GameObject("InventoryGui").AddComponent<InventoryGui>();
-    var body = new GameObject("Player");
-    body.AddComponent<ZNetView>();
-    Player = Player.m_localPlayer = body.AddComponent<Player>();
+    Player = Player.m_localPlayer;
     Progress = new PassiveTree.Progress(Player);
 
     // The mod loader starts the plugin, then frames run.
@@ -86,21 +76,14 @@ public static class World {
   /// <summary>Centre of the test terrain of a biome.</summary>
   public static Vector3 At(Heightmap.Biome biome, float y = 0f) => new Vector3(1000f * Array.IndexOf(Regions, biome), y, 0f);
 
-  private static GameObject NewPrefab(string name, ItemDrop.ItemData.ItemType type) {
-    var prefab = new GameObject(name);
-    var drop = prefab.AddComponent<ItemDrop>();
-    drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
-    drop.m_itemData.m_shared.m_itemType = type;
-    drop.m_itemData.m_dropPrefab = prefab;
-    return prefab;
-  }
-
   /// <summary>The database's prefab of that name, made and indexed first when it is new.</summary>
   public static GameObject Prefab(string name, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material, Action<ItemDrop.ItemData.SharedData> setup = null) {
     var prefab = Db.GetItemPrefab(name);
     if (prefab != null) return prefab;
-    prefab = NewPrefab(name, type);
-    setup?.Invoke(prefab.GetComponent<ItemDrop>().m_itemData.m_shared);
+    prefab = Program.Item(name);
+    var shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
+    shared.m_itemType = type;
+    setup?.Invoke(shared);
     Db.m_items.Add(prefab);
     Db.CopyOtherDB(Db);
     return prefab;
