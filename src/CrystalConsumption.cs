@@ -3,7 +3,8 @@
  * handler stores the armed crystal, its target and the player's inventory in a thread-static
  * record, and a finalizer restores the previous record. Spend removes one crystal while that
  * record matches. A transpiler redirects the handler's two native Consume calls to ConsumeOnce,
- * which skips native consumption once Spend has taken the crystal from that inventory.
+ * which skips native consumption once Spend has taken the crystal from that inventory while
+ * some of its stack is left.
  */
 using System;
 using System.Collections.Generic;
@@ -114,9 +115,11 @@ namespace PathofValheimanLevelPlus
         static void ConsumeOnce(Inventory inventory)
         {
             RuneUse use=current;
-            // Native consumption is skipped only for a spent, non-chest use on the same inventory.
-            // Every other call still consumes natively.
-            if(use!=null && use.Spent && !use.FromRuneChest && use.Inventory==inventory) return;
+            // Native consumption is skipped only for a spent, non-chest use on the same inventory
+            // while the crystal has a stack left. Once Spend took the last one, the native call runs
+            // (it finds nothing left to take) so the host disarms the used-up crystal. Every other
+            // call still consumes natively.
+            if(use!=null && use.Spent && !use.FromRuneChest && use.Inventory==inventory && use.Source.m_stack>0) return;
             consume(inventory);
         }
     }

@@ -162,6 +162,21 @@ public class CrystalTests {
   }
 
   [Fact]
+  public void TheLastCrystalOfAStackIsDisarmedAndNoOtherIsTaken() {
+    Clear();
+    try {
+      var crystal = Crystal("LP_CrystalTrace", 1, 100000);
+      var other = Crystal("LP_CrystalTrace", 1, 100000);
+      Identify.ArmedItem = crystal;
+      Identify.RuneTarget.Prefix(World.Gui, null, Target());
+      Assert.StartsWith("Maximum potential +", Identify.LastMessage);
+      Assert.Null(Identify.ArmedItem);
+      Assert.Equal(1, other.m_stack);
+      Assert.DoesNotContain(crystal, World.Player.GetInventory().GetAllItems());
+    } finally { Clear(); }
+  }
+
+  [Fact]
   public void ChestCrystalIsTakenFromTheChestOnce() {
     Clear();
     try {
