@@ -262,7 +262,7 @@ namespace PathofValheimanLevelPlus
             int level = Saved(item, CraftingLevelKey);
             if (level < 1) return CrystalPolicy.StoredChance(1, definition.Grade);
             int chance = Saved(item, ChanceKey);
-            return chance <= 0 || chance > 100000
+            return chance <= 0 || chance > CrystalPolicy.FullChance
                 ? CrystalPolicy.StoredChance(level, definition.Grade)
                 : chance;
         }
@@ -409,7 +409,7 @@ namespace PathofValheimanLevelPlus
             if (!(bool)PotentialEligible.Invoke(null, arg)) return Block.Unsupported;
             if ((bool)Unidentified.Invoke(null, arg)) return Block.Unidentified;
             if ((bool)CorruptionIs.Invoke(null, arg)) return Block.Corrupted;
-            return CrystalBonus(item) >= 35 ? Block.AtCap : Block.None;
+            return CrystalBonus(item) >= CrystalPolicy.MaximumBonus ? Block.AtCap : Block.None;
         }
 
         private static string RestrictionText(Block block)
@@ -446,7 +446,7 @@ namespace PathofValheimanLevelPlus
             lock (Random) {
                 // The roll is 0..99999, on the same thousandths-of-a-percent scale as the stored
                 // chances.
-                result = chances.Outcome(Random.Next(100000));
+                result = chances.Outcome(Random.Next(CrystalPolicy.FullChance));
                 if (result == CrystalPolicy.Result.Success)
                     increase = CrystalPolicy.LimitIncrease(current, CrystalPolicy.RollIncrease(
                         definition.Grade, Progression.ProgressionSystem.NodePoints(player, false), Random));

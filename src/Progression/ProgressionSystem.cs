@@ -872,7 +872,7 @@ namespace PathofValheimanLevelPlus.Progression
 
             // The cap keeps region lookup and blending inside the table; any level above 246 is
             // handled by the BeyondNorth step below.
-            int cappedLevel = Math.Min(246, level);
+            int cappedLevel = Math.Min(GrowthCurvePolicy.DeepNorthLevel, level);
             int lower = ProgressionPolicy.AtLevel(cappedLevel);
             // In the last region lower equals upper, so the ratio is 0 and no blending happens.
             int upper = Math.Min(ProgressionPolicy.Biomes.Length - 1, lower + 1);
@@ -906,7 +906,7 @@ namespace PathofValheimanLevelPlus.Progression
             }
             // Damage, and Block for armour only, are recomputed from the lower anchor for the
             // actual uncapped level; all other fields keep their anchor or blended values.
-            if (level > 246)
+            if (level > GrowthCurvePolicy.DeepNorthLevel)
             {
                 stats.D = BeyondNorthDamage(lowerStats.D, level);
                 if (armour) stats.Block = GrowthCurvePolicy.BeyondNorth(lowerStats.Block, level);
