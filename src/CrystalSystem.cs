@@ -247,7 +247,7 @@ namespace PathofValheimanLevelPlus
         internal const string WarningKey = "lp.potential.corruption-warning.v1";
         /// <summary>
         /// Incremented on every use, whatever the outcome, and fed into the chance calculation as
-        /// the failures count.
+        /// the use count.
         /// </summary>
         internal const string UsesKey = "lp.potential.crystal-uses.v1";
 
@@ -437,10 +437,10 @@ namespace PathofValheimanLevelPlus
                 why = NativeItems.Text("사용할 결정을 확인할 수 없습니다.", "The selected crystal is unavailable.");
                 return false;
             }
-            int current = CrystalBonus(target), failures = CrystalsUsed(target);
+            int current = CrystalBonus(target), uses = CrystalsUsed(target);
             // The chances depend on the crystal's saved chance, the target's current bonus and its
             // number of earlier uses.
-            CrystalPolicy.RollChances chances = CrystalPolicy.Chances(SavedChance(source, definition), current, failures);
+            CrystalPolicy.RollChances chances = CrystalPolicy.Chances(SavedChance(source, definition), current, uses);
             CrystalPolicy.Result result;
             int increase = 0;
             lock (Random) {
@@ -456,7 +456,7 @@ namespace PathofValheimanLevelPlus
             Dictionary<string,string> custom = original == null
                 ? new Dictionary<string, string>() : new Dictionary<string, string>(original);
             target.m_customData = custom;
-            failures = CrystalPolicy.AddPotential(failures, 1);
+            uses = CrystalPolicy.AddPotential(uses, 1);
             if (result == CrystalPolicy.Result.Success) {
                 Store(target, BonusKey, current + increase);
                 done = NativeItems.Text("최대 잠재력 +", "Maximum potential +") + increase.ToString(CultureInfo.InvariantCulture);
@@ -469,7 +469,7 @@ namespace PathofValheimanLevelPlus
                 Store(target, WarningKey, 1);
                 done = NativeItems.Text("결정 사용 실패. 타락의 전조가 붙었습니다.", "Crystal failed. An omen of corruption appeared.");
             }
-            Store(target, UsesKey, failures);
+            Store(target, UsesKey, uses);
             // Spend sees the target's previous data. The new dictionary goes back only after Spend
             // succeeds.
             target.m_customData = original;
@@ -527,8 +527,8 @@ namespace PathofValheimanLevelPlus
             body = null;
             if (link == null || !link.StartsWith(PotentialLinkPrefix, StringComparison.Ordinal)) return false;
             string[] parts = link.Substring(PotentialLinkPrefix.Length).Split('/');
-            int bonus, failures, state, warned;
-            if (parts.Length != 4 || !ParseLinkValue(parts[0], out bonus) || !ParseLinkValue(parts[1], out failures) ||
+            int bonus, uses, state, warned;
+            if (parts.Length != 4 || !ParseLinkValue(parts[0], out bonus) || !ParseLinkValue(parts[1], out uses) ||
                 !ParseLinkValue(parts[2], out state) || state > (int)Block.AtCap ||
                 !ParseLinkValue(parts[3], out warned) || warned > 1) return false;
             string restriction = RestrictionText((Block)state);
@@ -541,9 +541,9 @@ namespace PathofValheimanLevelPlus
             string ordinary = NativeItems.Text("일반 실패 ", "Ordinary failure ");
             string corrupt = NativeItems.Text("타락 실패 ", "Corruption failure ");
             if (definition == null) body = ordinary + "+" + bonus.ToString(CultureInfo.InvariantCulture) + "%p\n" +
-                corrupt + "+" + failures.ToString(CultureInfo.InvariantCulture) + "%p";
+                corrupt + "+" + uses.ToString(CultureInfo.InvariantCulture) + "%p";
             else {
-                CrystalPolicy.RollChances chances = CrystalPolicy.Chances(SavedChance(source, definition), bonus, failures);
+                CrystalPolicy.RollChances chances = CrystalPolicy.Chances(SavedChance(source, definition), bonus, uses);
                 body = NativeItems.Text("성공 ", "Success ") + Percent(chances.Success) + "\n" + ordinary + Percent(chances.OrdinaryFailure) + "\n" + corrupt + Percent(chances.CorruptionFailure);
             }
             if (warned == 0) body += "\n" + NativeItems.Text("첫 타락 실패 시 타락의 전조가 붙습니다.", "The first corruption failure adds an Omen of Corruption.");

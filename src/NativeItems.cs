@@ -259,17 +259,17 @@ namespace PathofValheimanLevelPlus
                 // A memberwise copy gives the new item its own shared-data object, so the edits
                 // below apply to that copy and not to the object the clone received.
                 drop.m_itemData.m_shared = (ItemDrop.ItemData.SharedData)typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(drop.m_itemData.m_shared, null);
-                var s = drop.m_itemData.m_shared;
-                s.m_name = "$" + id.ToLowerInvariant() + "_name";
-                s.m_description = "$" + id.ToLowerInvariant() + "_description";
-                s.m_itemType = ItemDrop.ItemData.ItemType.Material;
-                s.m_maxStackSize = maxStack;
-                s.m_maxQuality = 1;
-                s.m_weight = 0.1f;
-                s.m_value = 0;
+                var shared = drop.m_itemData.m_shared;
+                shared.m_name = "$" + id.ToLowerInvariant() + "_name";
+                shared.m_description = "$" + id.ToLowerInvariant() + "_description";
+                shared.m_itemType = ItemDrop.ItemData.ItemType.Material;
+                shared.m_maxStackSize = maxStack;
+                shared.m_maxQuality = 1;
+                shared.m_weight = 0.1f;
+                shared.m_value = 0;
                 var icon = LoadIcon(id, iconPath);
                 // Without a loadable icon, the template's icons are kept.
-                if (icon != null) s.m_icons = new[] { icon };
+                if (icon != null) shared.m_icons = new[] { icon };
                 Prefabs.Add(id, prefab);
             }
             // Adding to the list and the hash map is idempotent, so calling again with another

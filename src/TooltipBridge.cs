@@ -64,10 +64,10 @@ namespace PathofValheimanLevelPlus
             string value=kind.GetValue(__result) as string ?? "";
             if(ProgressionSystem.UsesLevelPlusLevels(__0))
             {
-                int drop,max;
+                int drop,extra;
                 // A drop level of 12 with extra 3 gives "12+3". Without stored drop levels, only
                 // the displayed level is shown.
-                string itemLevel=ProgressionSystem.TryGetDropLevels(__0,out drop,out max) ? Number(drop)+"+"+Number(max) : Number(ProgressionSystem.DisplayedLevel(__0));
+                string itemLevel=ProgressionSystem.TryGetDropLevels(__0,out drop,out extra) ? Number(drop)+"+"+Number(extra) : Number(ProgressionSystem.DisplayedLevel(__0));
                 string level=L.Id("ui.item.item-level","Item level {0}");
                 // The localized template is escaped and its placeholder becomes a digit run, so an
                 // existing "Item level 12" in Kind is matched and replaced whole.
@@ -95,15 +95,15 @@ namespace PathofValheimanLevelPlus
             return Regex.Replace(text,token,match=>{
                 Group maximumGroup=match.Groups["maximum"];
                 string replacement=match.Value;
-                int ordinary;
+                int maximum;
                 // With a maximum of 20 and a bonus of 5, the maximum becomes "15+5". A zero bonus,
                 // or one not below the maximum, leaves the match unchanged.
-                if(bonus>0 && Int32.TryParse(maximumGroup.Value,NumberStyles.None,CultureInfo.InvariantCulture,out ordinary) && ordinary>bonus)
+                if(bonus>0 && Int32.TryParse(maximumGroup.Value,NumberStyles.None,CultureInfo.InvariantCulture,out maximum) && maximum>bonus)
                 {
                     // The group index is made relative to the match, so the splice replaces only
                     // the maximum's digits.
                     int relative=maximumGroup.Index-match.Index;
-                    replacement=replacement.Substring(0,relative)+Number(ordinary-bonus)+"+"+Number(bonus)+replacement.Substring(relative+maximumGroup.Length);
+                    replacement=replacement.Substring(0,relative)+Number(maximum-bonus)+"+"+Number(bonus)+replacement.Substring(relative+maximumGroup.Length);
                 }
                 // When an item is given, the whole match is wrapped in a link built from that
                 // item, whether or not it was split.
@@ -117,10 +117,10 @@ namespace PathofValheimanLevelPlus
         /// </summary>
         static bool ShowCrystalChances(object __instance,String __0,Vector2 __1)
         {
-            string normal;
-            if(!CrystalSystem.TryGetPotentialTip(__0,out normal)) return true;
+            string body;
+            if(!CrystalSystem.TryGetPotentialTip(__0,out body)) return true;
             string title=NativeItems.Text("결정 사용 확률","Crystal use chances");
-            wikiPlain.Invoke(__instance,new object[]{title,normal,__1});
+            wikiPlain.Invoke(__instance,new object[]{title,body,__1});
             return false;
         }
         static void AnvilDrawn(Container __0)

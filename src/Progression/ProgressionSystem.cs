@@ -287,7 +287,7 @@ namespace PathofValheimanLevelPlus.Progression
             }
 
             FieldInfo player = AccessTools.Field(typeof(Skills), "m_player");
-            var playerGetter = AccessTools.PropertyGetter(typeof(Component), "transform");
+            var transformGetter = AccessTools.PropertyGetter(typeof(Component), "transform");
             var positionGetter = AccessTools.PropertyGetter(typeof(Transform), "position");
             if (count != 1 ||
                 site < 6 || site + 1 >= list.Count ||
@@ -296,7 +296,7 @@ namespace PathofValheimanLevelPlus.Progression
                 list[site - 4].opcode != OpCodes.Ldfld ||
                 !Equals(list[site - 4].operand, player) ||
                 list[site - 3].opcode != OpCodes.Callvirt ||
-                !Equals(list[site - 3].operand, playerGetter) ||
+                !Equals(list[site - 3].operand, transformGetter) ||
                 list[site - 2].opcode != OpCodes.Callvirt ||
                 !Equals(list[site - 2].operand, positionGetter) ||
                 list[site - 1].opcode != OpCodes.Ldc_I4_0 ||
@@ -414,18 +414,18 @@ namespace PathofValheimanLevelPlus.Progression
                 var ambiguous = new HashSet<string>(StringComparer.Ordinal);
                 if (chunks != null)
                 {
-                    foreach (var profession in chunks)
+                    foreach (var chunk in chunks)
                     {
-                        if (profession == null || string.IsNullOrEmpty(profession.Prof) || profession.Nodes == null) continue;
-                        foreach (string native in profession.Nodes)
+                        if (chunk == null || string.IsNullOrEmpty(chunk.Prof) || chunk.Nodes == null) continue;
+                        foreach (string nodeId in chunk.Nodes)
                         {
-                            if (string.IsNullOrEmpty(native) || ambiguous.Contains(native)) continue;
-                            if (professions.TryGetValue(native, out string existing) && existing != profession.Prof)
+                            if (string.IsNullOrEmpty(nodeId) || ambiguous.Contains(nodeId)) continue;
+                            if (professions.TryGetValue(nodeId, out string existing) && existing != chunk.Prof)
                             {
-                                professions.Remove(native);
-                                ambiguous.Add(native);
+                                professions.Remove(nodeId);
+                                ambiguous.Add(nodeId);
                             }
-                            else professions[native] = profession.Prof;
+                            else professions[nodeId] = chunk.Prof;
                         }
                     }
                 }
@@ -462,14 +462,14 @@ namespace PathofValheimanLevelPlus.Progression
         /// SetAscendedLevel write. The basis falls back from BaseKey to the branded base and then
         /// to 1.
         /// </summary>
-        public static bool TryGetDropLevels(ItemDrop.ItemData item, out int basis, out int n)
+        public static bool TryGetDropLevels(ItemDrop.ItemData item, out int basis, out int bonus)
         {
             basis = 0;
-            n = 0;
-            int bonus = Read(item, DropBonusKey, -1);
-            if (bonus < 0 || !UsesLevelPlusLevels(item)) return false;
+            bonus = 0;
+            int stored = Read(item, DropBonusKey, -1);
+            if (stored < 0 || !UsesLevelPlusLevels(item)) return false;
             basis = Read(item, BaseKey, Read(item, NativeBrandedBaseKey, 1));
-            n = bonus;
+            bonus = stored;
             return true;
         }
         /// <summary>
@@ -1371,14 +1371,14 @@ namespace PathofValheimanLevelPlus.Progression
         /// A null target logs a warning and returns; the fourth argument, the transpiler slot, is
         /// always null here.
         /// </summary>
-        private static void Patch(Harmony h, MethodBase target, string prefix, string postfix, string finalizer)
+        private static void Patch(Harmony harmony, MethodBase target, string prefix, string postfix, string finalizer)
         {
             if (target == null)
             {
                 Plugin.Log.LogWarning("LevelPlus 성장 연결 메서드를 찾지 못해 해당 연결을 생략했습니다.");
                 return;
             }
-            h.Patch(target,
+            harmony.Patch(target,
                 prefix == null ? null : new HarmonyMethod(typeof(ProgressionSystem), prefix),
                 postfix == null ? null : new HarmonyMethod(typeof(ProgressionSystem), postfix),
                 null,
