@@ -58,7 +58,7 @@ namespace PathofValheimanLevelPlus
             // Saved 80000, bonus 5 and used 3 give ordinary 20000, corruption 23000 and tilt 5000.
             // The tilt is passed as the ordinary band, so Success is 72000.
             int corruption = (int)Math.Min(MaximumFailure, ordinary + (long)PointsPerPercent * Math.Max(0, used));
-            int tilt = (int)Math.Min((long)(MaximumFailure - corruption), (long)PointsPerPercent * Math.Max(0, crystalBonus));
+            int tilt = (int)Math.Min(MaximumFailure - corruption, (long)PointsPerPercent * Math.Max(0, crystalBonus));
             return new RollChances(tilt, corruption);
         }
 

@@ -149,10 +149,9 @@ namespace PathofValheimanLevelPlus
             // Each rune registration binds its own definition, so the check and apply delegates
             // act on that grade only.
             foreach (Definition definition in Definitions) {
-                Definition captured = definition;
                 NativeItems.RegisterRune(definition.Id,
-                    (ItemDrop.ItemData source, ItemDrop.ItemData target, out string why) => CanUse(captured, source, target, out why),
-                    (Player player, ItemDrop.ItemData source, ItemDrop.ItemData target, Inventory inventory, out string why, out string done) => Apply(captured, player, source, target, out why, out done));
+                    (ItemDrop.ItemData source, ItemDrop.ItemData target, out string why) => CanUse(definition, source, target, out why),
+                    (Player player, ItemDrop.ItemData source, ItemDrop.ItemData target, Inventory inventory, out string why, out string done) => Apply(definition, player, source, target, out why, out done));
             }
             // A missing Disenchant type or method reaches Patch as null, and Patch throws
             // MissingMethodException.

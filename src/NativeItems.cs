@@ -110,7 +110,7 @@ namespace PathofValheimanLevelPlus
         /// its prefab give the same id; an item without a drop prefab gives an empty string.
         /// </summary>
         public static string Id(ItemDrop.ItemData item) { return item == null || item.m_dropPrefab == null ? "" : item.m_dropPrefab.name.Replace("(Clone)", "").Trim(); }
-        public static ItemDrop.ItemData ArmedItem() { var p = ArmedItemProperty; return p == null ? null : p.GetValue(null, null) as ItemDrop.ItemData; }
+        public static ItemDrop.ItemData ArmedItem() { return ArmedItemProperty?.GetValue(null, null) as ItemDrop.ItemData; }
         /// <summary>
         /// Returns the armed item only when its id equals the rune id, so a prefix for one rune
         /// never uses a different armed rune as its source.

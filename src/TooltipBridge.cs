@@ -164,10 +164,9 @@ namespace PathofValheimanLevelPlus
         {
             Owner owner;
             if(!Owners.TryGetValue(model,out owner)) return;
-            bool isCrystal=CrystalSystem.IsCrystal(owner.Item);
             // Crystals always get their extra info and never the omen. Other items get the omen
             // only when a warning exists and the model is not already corrupted.
-            if(isCrystal)
+            if(CrystalSystem.IsCrystal(owner.Item))
             {
                 DrawSection(host,CrystalSystem.ExtraInfo(owner.Item),1f);
                 return;
