@@ -1900,7 +1900,7 @@ namespace PathofValheimanLevelPlus.Progression
         }
 
         /// <summary>
-        /// Empty value type for the temporaryTiers table, which needs a reference-type value.
+        /// Empty class for the values of the temporaryTiers table, which needs a reference type.
         /// </summary>
         private sealed class Marker { }
     }
